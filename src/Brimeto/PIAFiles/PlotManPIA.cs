@@ -84,8 +84,8 @@ namespace Brimeto.PIAFiles
         /// <param name="fs">Stream to read from</param>
         public PIAFile(Stream fs)
         {
-            // Read Header Stuff...
-            using (StreamReader sr = new StreamReader(fs))
+            // Read Header Stuff... as Latin-1, which maps each byte to one char
+            using (StreamReader sr = new StreamReader(fs, Encoding.GetEncoding(28591)))
             {
                 string firstLine = sr.ReadLine();
                 // Strips "PIAFILEVERSION_2.0," and then ",compress", leaving just the type; a
@@ -106,7 +106,7 @@ namespace Brimeto.PIAFiles
                 sr.Read(magic, 0, 12);
                 // Magic bytes are kept so that Write reproduces them unchanged when a read file is
                 // saved again.
-                this.magicBytes = Encoding.ASCII.GetBytes(magic);
+                this.magicBytes = Encoding.GetEncoding(28591).GetBytes(magic);
 
 
                 // Read actual Content
