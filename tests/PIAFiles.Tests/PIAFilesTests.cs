@@ -78,6 +78,7 @@ namespace Brimeto.PIAFiles.Tests
             string fn = TempFile("a4.pmp");
             pmp.save(fn);
             Assert.Equal(pmp.content(), new PC3File(fn).content);
+            Assert.Equal("PMPVER1", new PIAFile(File.OpenRead(fn)).PIAType);
         }
 
         [Fact]

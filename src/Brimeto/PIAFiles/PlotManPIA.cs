@@ -14,6 +14,8 @@ namespace Brimeto.PIAFiles
 
         public string content { get { return this.piaFile.content; } set { this.piaFile.content = value; } }
 
+        public string PIAType { get { return this.piaFile.PIAType; } set { this.piaFile.PIAType = value; } }
+
         /// <summary>
         /// Creates a new blank PC3
         /// </summary>
@@ -219,6 +221,7 @@ namespace Brimeto.PIAFiles
 
                 line = sr.ReadLine();
             }
+            sr.Close();
         }
 
         protected string base_pia()
@@ -240,8 +243,10 @@ namespace Brimeto.PIAFiles
             // "res.24.1.pc3.txt".
             string name = $"res.{target_file.Major}.{target_file.Minor}.{this.pia_type()}.txt";
 
-            StreamReader sr = new StreamReader(ass.GetManifestResourceStream(name));
-            return sr.ReadToEnd();
+            using (StreamReader sr = new StreamReader(ass.GetManifestResourceStream(name)))
+            {
+                return sr.ReadToEnd();
+            }
         }
 
         private PlotManPIA() { }
@@ -355,8 +360,9 @@ namespace Brimeto.PIAFiles
         public PlotManPMP(Version acad_version, int width, int height, bool metric) : base(acad_version)
         {
             // Replaces the PC3File that the base constructor already created with another blank
-            // one.
+            // one, typed as a PMP.
             this.pc3 = new PC3File();
+            this.pc3.PIAType = "PMPVER1";
             this.width = width;
             this.height = height;
             this.metric = metric;
